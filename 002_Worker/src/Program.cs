@@ -17,6 +17,8 @@ namespace Worker
         private int PrinterMIBCount;
         private ArrayList IPAddresses = new ArrayList();
         private ArrayList MacAddresses = new ArrayList();
+        // Requests that carry another community are dropped unanswered.
+        private string ReadCommunity = "public";
         public SqlCeConnection conn;
 
         private class JobRecord
@@ -85,7 +87,7 @@ namespace Worker
                         PrinterMIBName = Printer;
                         PrinterMIBCount = Pages;
                     }
-                    else
+                    else if (Printer == PrinterMIBName)
                     {
                         PrinterMIBCount += Pages;
                     }
@@ -110,6 +112,7 @@ namespace Worker
                         cmd1.Parameters.Add("@PrinterID", System.Data.SqlDbType.Int).Value = printerid;
                         cmd1.Parameters.Add("@PageCount", System.Data.SqlDbType.Int).Value = tmp;
                         cmd1.ExecuteNonQuery();
+                        cmd1.Dispose();
                     }
                     else  // if not insert it
                     {
@@ -122,13 +125,17 @@ namespace Worker
                         cmd1.Parameters.Add("@PageCount", System.Data.SqlDbType.Int).Value = Pages;
                         cmd1.Parameters.Add("@InPrinterMIB", System.Data.SqlDbType.Bit).Value = InPrinterMIB;
                         cmd1.ExecuteNonQuery();
+                        cmd1.Dispose();
 
+                        reader.Close();
                         reader = cmd.ExecuteReader(); //query for the new printer and get the id
                         if (reader.Read())
                         {
                             printerid = (int)reader["PrinterID"];
                         }
                     }
+                    reader.Close();
+                    cmd.Dispose();
 
                     if (printerid > 0)
                     {
@@ -143,6 +150,7 @@ namespace Worker
                         cmd2.Parameters.Add("@size", System.Data.SqlDbType.Int).Value = size;
                         cmd2.Parameters.Add("@Date", System.Data.SqlDbType.DateTime).Value = DateTime.Now;
                         cmd2.ExecuteNonQuery();
+                        cmd2.Dispose();
                     }
 
                     RefreshJobList();
@@ -177,7 +185,7 @@ namespace Worker
                             SnmpPacket requestpacket = new SnmpV1Packet();
                             SnmpV1Packet packetv1 = new SnmpV1Packet();
                             SnmpV2Packet packetv2 = new SnmpV2Packet();
-                            string community = "public";
+                            string community = "";
                             requestpacket.decode(receivebytes, nBytesReceived);
                             if (requestpacket.Version == SnmpVersion.Ver1)
                             {
@@ -189,7 +197,7 @@ namespace Worker
                                 packetv2.decode(receivebytes, nBytesReceived);
                                 community = packetv2.Community.ToString();
                             }
-                            if (requestpacket.Pdu != null && requestpacket.Pdu.VbList != null)
+                            if (community == ReadCommunity && requestpacket.Pdu != null && requestpacket.Pdu.VbList != null)
                             {
                                 SnmpPacket replypacket = new SnmpV1Packet(community);
                                 replypacket.Pdu.Type = PduType.Response;
@@ -202,9 +210,14 @@ namespace Worker
                                         string oid = vb.Oid.ToString();
                                         Vb item = new Vb();
                                         int k = GetPartialOIDIndex(oid);
+                                        int j = 1;
+                                        if (k == 11 && !(int.TryParse(oid.Substring(oid.LastIndexOf('.') + 1), out j) && j >= 1 && j <= MacAddresses.Count))
+                                        {
+                                            k = -1;
+                                        }
                                         if (k >= 0 & k < 18)
                                         {
-                                            if (GetContent(k, oid, ref item, 1, 1, 1))
+                                            if (GetContent(k, oid, ref item, 1, 1, j))
                                             {
                                                 replypacket.Pdu.VbList.Add(item);
                                             }
@@ -605,6 +618,8 @@ namespace Worker
 
                     jobs.Add(job);
                 }
+                reader.Close();
+                cmd.Dispose();
             }
             catch (Exception ex)
             {

@@ -18,6 +18,7 @@ namespace Worker
         {
             string StrConn =  string.Format("DataSource=\"{0}\"",Path);
             SqlCeConnection cn = new SqlCeConnection(StrConn);
+            bool created = false;
             try
             {
 
@@ -26,8 +27,11 @@ namespace Worker
                 if (!System.IO.File.Exists(Path))
                 {
 
-                    SqlCeEngine en = new SqlCeEngine(StrConn);
-                    en.CreateDatabase();
+                    using (SqlCeEngine en = new SqlCeEngine(StrConn))
+                    {
+                        en.CreateDatabase();
+                    }
+                    created = true;
                     // The using block disposes the connection, so the Close in finally runs on a
                     // disposed object; SqlCeConnection tolerates Close after Dispose.
                     using (cn)
@@ -51,9 +55,11 @@ namespace Worker
             }
             catch (Exception e)
             {
-                // Any failure, including a partly created database, is only logged; callers get no
-                // exception.
+                // Any failure is only logged; callers get no exception. A database file created here
+                // without its tables is removed, so that the next setup creates it again.
                 ErrorLog("SetupDB : " + e.Message);
+                if (created)
+                    System.IO.File.Delete(Path);
             }
             finally
             {

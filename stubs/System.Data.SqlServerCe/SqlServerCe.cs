@@ -7,7 +7,7 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.SqlServerCe
 {
-    public class SqlCeEngine
+    public class SqlCeEngine : IDisposable
     {
         private readonly string path;
 
@@ -24,6 +24,10 @@ namespace System.Data.SqlServerCe
             }
             SqliteConnection.CreateFile(path);
         }
+
+        public void Dispose()
+        {
+        }
     }
 
     public class SqlCeConnection : IDisposable
@@ -32,7 +36,8 @@ namespace System.Data.SqlServerCe
 
         public SqlCeConnection(string connectionString)
         {
-            connection = new SqliteConnection("Data Source=" + FilePath(connectionString));
+            // As with SQL Server Compact, opening a file that isn't there fails.
+            connection = new SqliteConnection("Data Source=" + FilePath(connectionString) + ";FailIfMissing=True");
         }
 
         /// <summary>
@@ -86,7 +91,7 @@ namespace System.Data.SqlServerCe
         }
     }
 
-    public class SqlCeCommand
+    public class SqlCeCommand : IDisposable
     {
         // SQL Server Compact's identity column becomes SQLite's own row numbering.
         private static readonly Regex Identity = new Regex("\\bint(\\s+NOT\\s+NULL)?\\s+IDENTITY\\s*\\(\\s*1\\s*,\\s*1\\s*\\)", RegexOptions.IgnoreCase);
@@ -146,6 +151,13 @@ namespace System.Data.SqlServerCe
                 return result;
             }
         }
+
+        /// <summary>
+        /// Each run has its own SQLite command, disposed when it ends; nothing stays open here.
+        /// </summary>
+        public void Dispose()
+        {
+        }
     }
 
     public class SqlCeDataReader
@@ -156,6 +168,14 @@ namespace System.Data.SqlServerCe
         public bool Read()
         {
             return ++position < rows.Count;
+        }
+
+        /// <summary>
+        /// The rows were read at once, so no cursor stays open; the ones held are let go.
+        /// </summary>
+        public void Close()
+        {
+            rows.Clear();
         }
 
         public object this[string name]

@@ -10,7 +10,7 @@ namespace System.Printing
         LogPrintingSuccessEvents = 4
     }
 
-    public class PrintServer
+    public class PrintServer : IDisposable
     {
         private static PrintServerEventLoggingTypes eventLog;
 
@@ -18,6 +18,13 @@ namespace System.Printing
         {
             get { return eventLog; }
             set { eventLog = value; }
+        }
+
+        /// <summary>
+        /// Holds nothing of the server's; the setting stays for the process.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }

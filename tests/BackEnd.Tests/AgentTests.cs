@@ -108,9 +108,9 @@ namespace BackEnd.Tests
             return jobs;
         }
 
-        public static Pdu Request(PduType type, string oid)
+        public static Pdu Request(PduType type, string oid, string community = "public")
         {
-            SnmpV1Packet request = new SnmpV1Packet("public");
+            SnmpV1Packet request = new SnmpV1Packet(community);
             request.Pdu.Type = type;
             request.Pdu.RequestId = 42;
             request.Pdu.VbList.Add(new Vb { Oid = new Oid(oid) });
@@ -190,6 +190,7 @@ namespace BackEnd.Tests
             Assert.Equal(PduType.Response, reply.Type);
             Assert.Equal(42, reply.RequestId);
             Assert.Equal("OneStop Local Printer Agent", reply.VbList[0].Value.ToString());
+            Assert.Throws<SocketException>(() => Request(PduType.Get, "1.3.6.1.2.1.1.1.0", "private"));
         }
 
         [Fact]

@@ -84,22 +84,28 @@ namespace OneStopLocalPrinterAgent_v2
             }
             catch (Exception ex)
             {
-                // Any failure here is only logged; the service still reports started, and fields
-                // left null make OnStop's calls throw into its own catch.
+                // Logged, then thrown on, so the service reports that it failed to start.
                 Worker.Utils.ErrorLog("OnStart : " + ex.Message);
+                throw;
             }
         }
         protected override void OnStop()
         {
             try
             {
-                // The steps run in order inside one try, so an exception here skips restoring the
-                // print log setting and disposing the watcher.
-                connection.Close();
-                eventLogWatcher.Enabled = false;
-                printServer.EventLog = originalEventLogging;                
+                // Fields that a failed start left null are skipped; the connection is closed
+                // last, once the watcher no longer hands it jobs.
+                if (eventLogWatcher != null)
+                    eventLogWatcher.Enabled = false;
+                if (printServer != null)
+                {
+                    printServer.EventLog = originalEventLogging;
+                    printServer.Dispose();
+                }
                 if (eventLogWatcher != null)
                     eventLogWatcher.Dispose();
+                if (connection != null)
+                    connection.Close();
                 
 
             }

@@ -127,22 +127,22 @@ namespace OneStopLocalPrinterAgent_v2
                     string PrinterName;
                     string DocumentOwner;
                     string DocumentName;
-                    string MachineName = e.EventRecord.Properties[5].Value.ToString();
-                    // A machine name starting with two backslashes is taken as a remote client, so
-                    // only jobs whose machine name lacks that prefix are recorded.
-                    if (!MachineName.StartsWith(@"\\"))
+                    string PortName = e.EventRecord.Properties[5].Value.ToString();
+                    // A port starting with two backslashes is a printer shared from another
+                    // machine, so only jobs on other ports are recorded.
+                    if (!PortName.StartsWith(@"\\"))
                     {                       
-                        PrinterName = e.EventRecord.Properties[1].Value.ToString();
+                        DocumentName = e.EventRecord.Properties[1].Value.ToString();
                         DocumentOwner = e.EventRecord.Properties[2].Value.ToString();
-                        string UserName = e.EventRecord.Properties[3].Value.ToString();
-                        DocumentName = e.EventRecord.Properties[4].Value.ToString();
+                        string MachineName = e.EventRecord.Properties[3].Value.ToString();
+                        PrinterName = e.EventRecord.Properties[4].Value.ToString();
                         // int.Parse throws on a non-numeric value; the catch below then logs it
                         // and the job is skipped.
                         int TotalJobBytes = int.Parse(e.EventRecord.Properties[6].Value.ToString());
                         int TotalJobPages = int.Parse(e.EventRecord.Properties[7].Value.ToString());
                         // The same open connection is shared with the worker and used from the
                         // watcher's callback.
-                        worker.LogJob(PrinterName, DocumentOwner, DocumentName, MachineName, UserName, TotalJobPages, TotalJobBytes, connection);
+                        worker.LogJob(DocumentName, DocumentOwner, PrinterName, PortName, MachineName, TotalJobPages, TotalJobBytes, connection);
                     }
                  
                 }

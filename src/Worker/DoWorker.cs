@@ -376,52 +376,52 @@ namespace Worker
                 index = 1;
                 NextOid = "1.3.6.1.2.1.1.1.0";
             }
-            else if (NextOid == "1.3.6.1.2.1.1.1.0" || NextOid == Right("1.3.6.1.2.1.1.2", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.1.1.0" || NextOid == Left("1.3.6.1.2.1.1.2", 0, NextOid.Length))
             {
                 index = 2;
                 NextOid = "1.3.6.1.2.1.1.2.0";
             }
-            else if (NextOid == "1.3.6.1.2.1.1.2.0" || NextOid == Right("1.3.6.1.2.1.1.3", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.1.2.0" || NextOid == Left("1.3.6.1.2.1.1.3", 0, NextOid.Length))
             {
                 index = 3;
                 NextOid = "1.3.6.1.2.1.1.3.0";
             }
-            else if (NextOid == "1.3.6.1.2.1.1.3.0" || NextOid == Right("1.3.6.1.2.1.1.4", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.1.3.0" || NextOid == Left("1.3.6.1.2.1.1.4", 0, NextOid.Length))
             {
                 index = 4;
                 NextOid = "1.3.6.1.2.1.1.4.0";
             }
-            else if (NextOid == "1.3.6.1.2.1.1.4.0" || NextOid == Right("1.3.6.1.2.1.1.5", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.1.4.0" || NextOid == Left("1.3.6.1.2.1.1.5", 0, NextOid.Length))
             {
                 index = 5;
                 NextOid = "1.3.6.1.2.1.1.5.0";
             }
-            else if (NextOid == "1.3.6.1.2.1.1.5.0" || NextOid == Right("1.3.6.1.2.1.1.6", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.1.5.0" || NextOid == Left("1.3.6.1.2.1.1.6", 0, NextOid.Length))
             {
                 index = 6;
                 NextOid = "1.3.6.1.2.1.1.6.0";
             }
-            else if (NextOid == "1.3.6.1.2.1.1.6.0" || NextOid == Right("1.3.6.1.2.1.1.7", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.1.6.0" || NextOid == Left("1.3.6.1.2.1.1.7", 0, NextOid.Length))
             {
                 index = 7;
                 NextOid = "1.3.6.1.2.1.1.7.0";
             }
-            else if (NextOid == "1.3.6.1.2.1.1.7.0" || NextOid == Right("1.3.6.1.2.1.2.1", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.1.7.0" || NextOid == Left("1.3.6.1.2.1.2.1", 0, NextOid.Length))
             {
                 index = 8;
                 NextOid = "1.3.6.1.2.1.2.1.0";
             }
-            else if (NextOid == "1.3.6.1.2.1.4.20.1.1." + IPAddresses[IPAddresses.Count - 1].ToString() || NextOid == Right("1.3.6.1.2.1.25.3.2.1.3", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.4.20.1.1." + IPAddresses[IPAddresses.Count - 1].ToString() || NextOid == Left("1.3.6.1.2.1.25.3.2.1.3", 0, NextOid.Length))
             {
                 index = 9;
                 NextOid = "1.3.6.1.2.1.25.3.2.1.3.1";
             }
-            else if (NextOid == "1.3.6.1.2.1.25.3.2.1.3.1" || NextOid == Right("1.3.6.1.2.1.43.10.2.1.4", 0, NextOid.Length))
+            else if (NextOid == "1.3.6.1.2.1.25.3.2.1.3.1" || NextOid == Left("1.3.6.1.2.1.43.10.2.1.4", 0, NextOid.Length))
             {
                 NextOid = "1.3.6.1.2.1.43.10.2.1.4.1";
                 index = 10;
             }
-            else if (NextOid == "1.3.6.1.2.1.2.1.0" || NextOid == Right("1.3.6.1.2.1.2.2.1.6", 0, NextOid.Length) || (NextOid.StartsWith("1.3.6.1.2.1.2.2.1.6") & NextOid != "1.3.6.1.2.1.2.2.1.6." + MacAddresses.Count.ToString()))
+            else if (NextOid == "1.3.6.1.2.1.2.1.0" || NextOid == Left("1.3.6.1.2.1.2.2.1.6", 0, NextOid.Length) || (NextOid.StartsWith("1.3.6.1.2.1.2.2.1.6") & NextOid != "1.3.6.1.2.1.2.2.1.6." + MacAddresses.Count.ToString()))
             {
                 j = 1;
                 if (NextOid.StartsWith("1.3.6.1.2.1.2.2.1.6."))
@@ -439,7 +439,7 @@ namespace Worker
                     NextOid = "1.3.6.1.2.1.2.2.1.6." + j.ToString();
                 }
             }
-            else if (NextOid == "1.3.6.1.2.1.2.2.1.6." + MacAddresses.Count.ToString() || NextOid == Right("1.3.6.1.2.1.4.20.1", 0, NextOid.Length) || NextOid.StartsWith("1.3.6.1.2.1.4.20.1"))
+            else if (NextOid == "1.3.6.1.2.1.2.2.1.6." + MacAddresses.Count.ToString() || NextOid == Left("1.3.6.1.2.1.4.20.1", 0, NextOid.Length) || NextOid.StartsWith("1.3.6.1.2.1.4.20.1"))
             {
                 k = 0;
                 if (NextOid.StartsWith("1.3.6.1.2.1.4.20.1.1"))
@@ -458,7 +458,7 @@ namespace Worker
                     NextOid = "1.3.6.1.2.1.4.20.1.1." + IPAddresses[k].ToString();
                 }
             }
-            else if (NextOid == "1.3.6.1.2.1.43.10.2.1.4.1" || NextOid == Right("1.3.6.1.4.1.27368.3.1", 0, NextOid.Length) || (NextOid.StartsWith("1.3.6.1.4.1.27368.3.1") & NextOid != "1.3.6.1.4.1.27368.3.1." + jobs.Count.ToString()))
+            else if (NextOid == "1.3.6.1.2.1.43.10.2.1.4.1" || NextOid == Left("1.3.6.1.4.1.27368.3.1", 0, NextOid.Length) || (NextOid.StartsWith("1.3.6.1.4.1.27368.3.1") & NextOid != "1.3.6.1.4.1.27368.3.1." + jobs.Count.ToString()))
             {
                 if (jobs.Count > 0)
                 {
@@ -562,7 +562,7 @@ namespace Worker
             return idx;
         }
 
-        private string Right(string test, int start, int len)
+        private string Left(string test, int start, int len)
         {
             string res = test;
             if (test.Length > len)

@@ -77,8 +77,8 @@ namespace Worker
             {
                 // This source name differs from the one DebugLog uses, so errors and debug
                 // messages appear under separate sources.
-                string EvT = "OneStop Local Printer Agent";
-                EventLog.WriteEntry(EvT, Message, EventLogEntryType.Error, 0);
+                string Source = "OneStop Local Printer Agent";
+                EventLog.WriteEntry(Source, Message, EventLogEntryType.Error, 0);
             }
             catch
             { }
@@ -88,10 +88,10 @@ namespace Worker
         public static void DebugLog(bool debug, string Message)
         {
             try{
-            string EvT = "OneStopLocalPrinterAgent";
+            string Source = "OneStopLocalPrinterAgent";
             if (debug)
             {
-                EventLog.WriteEntry(EvT, Message, EventLogEntryType.Information, 0);
+                EventLog.WriteEntry(Source, Message, EventLogEntryType.Information, 0);
             }
             }catch
             { }

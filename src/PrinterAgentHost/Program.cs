@@ -5,8 +5,6 @@ namespace PrinterAgentHost {
     
     internal static class Program {
 
-static Program() { }
-
 private static void Main() {
  System.ServiceProcess.ServiceBase[] ServicesToRun;
          ServicesToRun = new System.ServiceProcess.ServiceBase[] { 

@@ -168,7 +168,7 @@ namespace Worker
             {
                 listeningSocket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
                 listeningSocket.ReceiveTimeout = 2000;
-                IPEndPoint ipepServer = new IPEndPoint(IPAddress.Any, 161); ;
+                IPEndPoint ipepServer = new IPEndPoint(IPAddress.Any, 161);
                 listeningSocket.Bind(ipepServer);
 
                 byte[] receivebytes = new byte[4096];
@@ -676,7 +676,7 @@ namespace Worker
                 int sub = GetInteger(binAux.Substring(i, 8));
                 int val = (sub - sMASK.Length) ^ sMASK[index];
                 if (++index >= sMASK.Length) index = 0;
-                result += new string((char)val, 1); ;
+                result += new string((char)val, 1);
             }
             return result;
         }
